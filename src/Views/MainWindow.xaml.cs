@@ -218,20 +218,23 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The selection is replaced by this single video in every grid that holds it, so
-    /// selection-based commands affect only the clicked row.
+    /// The selection is replaced by this single video in every grid that holds it, and emptied in
+    /// the view model for a grid that doesn't, so selection-based commands affect only the clicked
+    /// row.
     /// </summary>
     private void EnsureVideoSelection(VideoItem video)
     {
         if (_viewModel == null)
             return;
 
+        _viewModel.SelectedItems = new List<object?>();
         if (VideosGrid.Items.Contains(video))
         {
             VideosGrid.SelectedItem = video;
             _viewModel.SelectedItems = new List<object?> { video };
         }
 
+        _viewModel.SelectedLibraryItems = new List<object?>();
         if (LibraryVideosGrid.Items.Contains(video))
         {
             LibraryVideosGrid.SelectedItem = video;
@@ -410,9 +413,9 @@ public partial class MainWindow : Window
 
         EnsureVideoSelection(video);
 
-        // Library membership is checked first; a video in both lists is removed through the
-        // library command.
-        if (_viewModel.LibraryVideos.Contains(video))
+        // A video can be in both lists, so the grid whose row opened the menu decides which list
+        // it leaves.
+        if ((sender as MenuItem)?.Parent is ContextMenu { PlacementTarget: DataGridRow row } && row.IsDescendantOf(LibraryVideosGrid))
         {
             ExecuteCommand(_viewModel.RemoveLibraryItemsCommand);
         }

@@ -386,6 +386,9 @@ public partial class MainWindow : Window
             return;
 
         EnsureVideoSelection(video);
+        // The library grid may not show the clicked video (filtered out, or not in the library yet),
+        // so the mark is pointed at it directly.
+        _viewModel.SelectedLibraryItems = new List<object?> { video };
         ExecuteCommand(_viewModel.MarkLibraryExportedCommand);
     }
 
@@ -399,6 +402,9 @@ public partial class MainWindow : Window
             return;
 
         EnsureVideoSelection(video);
+        // The library grid may not show the clicked video (filtered out, or not in the library yet),
+        // so the mark is pointed at it directly.
+        _viewModel.SelectedLibraryItems = new List<object?> { video };
         ExecuteCommand(_viewModel.MarkLibraryPendingCommand);
     }
 
